@@ -32,8 +32,7 @@ namespace UnityEngine
             if (obj == null) return;
             obj.destroyed = true;
             live.Remove(obj);
-            GameObject go = obj as GameObject;
-            if (go != null)
+            if (obj is GameObject go)
                 foreach (Component c in go.components) Destroy(c);
         }
 
