@@ -823,8 +823,23 @@ public class GreenHolds : BaseUnityPlugin
     {
         deadKeys.Clear();
         foreach (KeyValuePair<long, MatPlan> kv in plans)
-            if (kv.Value.owner == null) deadKeys.Add(kv.Key);
+            if (kv.Value.owner == null)
+            {
+                deadKeys.Add(kv.Key);
+                // The copy goes with its destroyed original, and then its own plan drops out too.
+                if (kv.Value.clone != null) UnityEngine.Object.Destroy(kv.Value.clone);
+            }
         for (int i = 0; i < deadKeys.Count; i++) plans.Remove(deadKeys[i]);
+        // Repaints of unloaded source textures are destroyed with their entries.
+        deadKeys.Clear();
+        foreach (KeyValuePair<int, TexEntry> kv in texEntries)
+            if (kv.Value.src == null) deadKeys.Add(kv.Key);
+        for (int i = 0; i < deadKeys.Count; i++)
+        {
+            Texture2D result = texEntries[(int)deadKeys[i]].result;
+            texEntries.Remove((int)deadKeys[i]);
+            if (result != null) { greenToSrc.Remove(result.GetInstanceID()); UnityEngine.Object.Destroy(result); }
+        }
     }
 
     MatPlan GetPlan(Material m, bool paint)

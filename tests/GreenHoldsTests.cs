@@ -380,6 +380,23 @@ public class GreenHoldsTests : IDisposable
         Assert.True(first == null && second != null);
     }
 
+    // A scene change unloads the hold, its material and texture; the cleanup about every 60 s drops the repaint.
+    [Fact]
+    public void RepaintOfUnloadedTextureIsDestroyedAtCleanup()
+    {
+        Material m = Piton("Piton");
+        Texture source = m.GetTexture(MainTexId);
+        Load();
+        Run(1.5f);
+        Texture green = m.GetTexture(MainTexId);
+        Assert.NotSame(source, green);
+        UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None)[0].gameObject);
+        UnityEngine.Object.Destroy(m);
+        UnityEngine.Object.Destroy(source);
+        for (int i = 0; i < 120; i++) Engine.Frame(0.5f);
+        Assert.True(green == null);
+    }
+
     [Fact]
     public void GoneTextureSourceFailsWithoutStoppingOthers()
     {
