@@ -767,10 +767,10 @@ public class GreenHolds : BaseUnityPlugin
         Transform t = r.transform;
         for (int hop = 0; hop < 9 && t != null; hop++, t = t.parent)
         {
-            if (hop == 3 && !holdish) return Ignored;
+            if (hop == Depth && !holdish) return Ignored;
             string name = t.name;
             if (name.IndexOf("inventory", StringComparison.OrdinalIgnoreCase) >= 0) inv = true;
-            if (hop < 3)
+            if (hop < Depth)
             {
                 if (HasAny(name, holdKeys)) holdish = true;
                 if (HasAny(name, paintKeys)) paint = true;
