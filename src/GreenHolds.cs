@@ -207,15 +207,15 @@ public class GreenHolds : BaseUnityPlugin
     // ---------- pixel UI ----------
     void BuildAtlas()
     {
-        int cols = charset.Length;
-        int rows = (cols + 15) / 16;
+        int count = charset.Length;
+        int rows = (count + 15) / 16;
         // 16 cells per row, each 6x8 (a 5x7 glyph plus a spacing column and row). The 51
         // characters need 4 rows, giving a 96x32 atlas. glyphs must stay in the same order as
         // charset.
         atlasW = 16 * 6; atlasH = rows * 8;
         Color32[] p = new Color32[atlasW * atlasH];
         Color32 on = new Color32(255, 255, 255, 255);
-        for (int ci = 0; ci < cols && ci < glyphs.Length; ci++)
+        for (int ci = 0; ci < count && ci < glyphs.Length; ci++)
         {
             string[] lines = glyphs[ci].Split('|');
             int cx = ci % 16, ry = ci / 16;
@@ -420,12 +420,12 @@ public class GreenHolds : BaseUnityPlugin
             GUI.color = Color.white;
             GUI.DrawTexture(area, wheelTex);
             float ang = h * Mathf.PI * 2f;
-            float mx = Mathf.Round(cx + Mathf.Cos(ang) * s * inner);
-            float my2 = Mathf.Round(cy - Mathf.Sin(ang) * s * inner);
+            float markX = Mathf.Round(cx + Mathf.Cos(ang) * s * inner);
+            float markY = Mathf.Round(cy - Mathf.Sin(ang) * s * inner);
             float u = ps;
-            Fill(new Rect(mx - 4f * u, my2 - 4f * u, 8f * u, 8f * u), Color.black);
-            Fill(new Rect(mx - 3f * u, my2 - 3f * u, 6f * u, 6f * u), Color.white);
-            Fill(new Rect(mx - 2f * u, my2 - 2f * u, 4f * u, 4f * u), Color.HSVToRGB(h, s, 1f));
+            Fill(new Rect(markX - 4f * u, markY - 4f * u, 8f * u, 8f * u), Color.black);
+            Fill(new Rect(markX - 3f * u, markY - 3f * u, 6f * u, 6f * u), Color.white);
+            Fill(new Rect(markX - 2f * u, markY - 2f * u, 4f * u, 4f * u), Color.HSVToRGB(h, s, 1f));
         }
         return changed;
     }
@@ -522,12 +522,12 @@ public class GreenHolds : BaseUnityPlugin
         y += 97f;
 
         // performance info checkbox
-        bool ck, ckd;
-        if (Click(U(12f, y, 212f, 12f), out ck, out ckd))
+        bool hover, down;
+        if (Click(U(12f, y, 212f, 12f), out hover, out down))
             cfgStats.Value = !cfgStats.Value;
         if (paint)
         {
-            PixelBox(U(12f, y + 1f, 9f, 9f), Color.black, ck ? colRed : Color.white, 1);
+            PixelBox(U(12f, y + 1f, 9f, 9f), Color.black, hover ? colRed : Color.white, 1);
             if (cfgStats.Value) PixelBox(U(14f, y + 3f, 5f, 5f), Color.white, Color.white, 1);
         }
         TextU("SHOW PERFORMANCE INFO", 26f, y + 3f, 1, Color.white, 0);
