@@ -1192,8 +1192,8 @@ public class GreenHolds : BaseUnityPlugin
             int mx = c.r > c.g ? (c.r > c.b ? c.r : c.b) : (c.g > c.b ? c.g : c.b);
             // Near-black pixels (max channel below 13 of 255) are left alone.
             if (mx < 13) continue;
-            int med = c.r < c.g ? (c.r < c.b ? c.r : c.b) : (c.g < c.b ? c.g : c.b);
-            int ch = mx - med;
+            int mn = c.r < c.g ? (c.r < c.b ? c.r : c.b) : (c.g < c.b ? c.g : c.b);
+            int ch = mx - mn;
             // Chroma at or below a quarter of the max channel means saturation of 0.25 or less,
             // the same cutoff Tint uses for material colors, so grays and whites keep their color.
             if (ch * 4 <= mx) continue;                      // not colorful enough
@@ -1201,16 +1201,16 @@ public class GreenHolds : BaseUnityPlugin
             float sat = (float)ch / mx * sMul;
             if (sat > 1f) sat = 1f;
             float top = v * vMul, bot = top * (1f - sat);
-            float up = v * vMul * (1f - sat * fr), down = v * vMul * (1f - sat * (1f - fr));
+            float fall = v * vMul * (1f - sat * fr), rise = v * vMul * (1f - sat * (1f - fr));
             float rr, gg, bb;
             switch (seg)
             {
-                case 0: rr = top; gg = down; bb = bot; break;
-                case 1: rr = up; gg = top; bb = bot; break;
-                case 2: rr = bot; gg = top; bb = down; break;
-                case 3: rr = bot; gg = up; bb = top; break;
-                case 4: rr = down; gg = bot; bb = top; break;
-                default: rr = top; gg = bot; bb = up; break;
+                case 0: rr = top; gg = rise; bb = bot; break;
+                case 1: rr = fall; gg = top; bb = bot; break;
+                case 2: rr = bot; gg = top; bb = rise; break;
+                case 3: rr = bot; gg = fall; bb = top; break;
+                case 4: rr = rise; gg = bot; bb = top; break;
+                default: rr = top; gg = bot; bb = fall; break;
             }
             // Only glow textures get a mix below 1 (see StartJob). All terms stay within 0..1, so
             // the +0.5 rounding tops out at 255 and the byte cast cannot wrap.
